@@ -12,7 +12,8 @@ using Xunit;
 public class MenuTests : IDisposable
 {
     readonly string tmp = Path.Combine(Path.GetTempPath(), "cydarix-" + Guid.NewGuid().ToString("N"));
-    readonly string registro, pathOriginal = Environment.GetEnvironmentVariable("PATH");
+    const string LineaVersion = "v1.2 · Nada sale del equipo · Sin grabaciones";
+    readonly string registro, dir, pathOriginal = Environment.GetEnvironmentVariable("PATH");
     Thread hilo;
     Exception error;
 
@@ -21,6 +22,7 @@ public class MenuTests : IDisposable
         Directory.CreateDirectory(Path.Combine(tmp, "bin"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", tmp);
         registro = Path.Combine(tmp, "cmd.log");
+        dir = Path.Combine(tmp, "Cydarix", "Herramientas", "1.2.0");
     }
 
     public void Dispose()
@@ -71,7 +73,7 @@ public class MenuTests : IDisposable
         PictureBox logo = f.Controls.OfType<PictureBox>().Single();
         Assert.Equal(200, logo.Image.Width);
         Assert.Equal(2, Tarjetas(f).Length);
-        Assert.Equal("v1.2 · Nada sale del equipo · Sin grabaciones", Estado(f));
+        Assert.Equal(LineaVersion, Estado(f));
     }
 
     [Fact]
@@ -79,7 +81,6 @@ public class MenuTests : IDisposable
     {
         CmdQueRegistra();
         Form f = Abrir();
-        string dir = Path.Combine(tmp, "Cydarix", "Herramientas", "1.2.0");
         string[] bats = { "obvivel.bat", "cydarix_stress.bat" };
         int[] minimos = { 3200, 6500 };
         for (int i = 0; i < 2; i++)
@@ -90,7 +91,7 @@ public class MenuTests : IDisposable
             Assert.True(Cargando(f));
             Esperar(() => !Cargando(f), 10000);
             Assert.True(sw.ElapsedMilliseconds >= minimos[i]);
-            Assert.Equal("v1.2 · Nada sale del equipo · Sin grabaciones", Estado(f));
+            Assert.Equal(LineaVersion, Estado(f));
             Esperar(() => En(f, () => f.WindowState) == FormWindowState.Minimized, 2000);
             Assert.Equal("/c " + Path.Combine(dir, bats[i]) + "|" + dir + "|" + Path.GetDirectoryName(Application.ExecutablePath), File.ReadAllLines(registro)[i]);
         }
@@ -112,7 +113,6 @@ public class MenuTests : IDisposable
     [Fact]
     public void PrepararRespetaLaMarcaYRehaceSinElla()
     {
-        string dir = Path.Combine(tmp, "Cydarix", "Herramientas", "1.2.0");
         Directory.CreateDirectory(dir);
         File.WriteAllText(Path.Combine(dir, "viejo.txt"), "x");
         File.WriteAllText(Path.Combine(dir, ".ok"), "1.2.0");
