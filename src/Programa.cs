@@ -91,7 +91,7 @@ internal class Menu : Form
         Font = new Font("Segoe UI", 10f);
         MouseDown += Arrastrar;
 
-        PictureBox logo = new PictureBox { SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Transparent };
+        PictureBox logo = new PictureBox { BackColor = Color.Transparent };
         using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png")) { logo.Image = Image.FromStream(s); }
         logo.SizeMode = PictureBoxSizeMode.StretchImage;
         // Height is fixed at 36 and width follows the image's aspect ratio, so a 200×100 logo
