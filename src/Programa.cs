@@ -143,8 +143,8 @@ internal class Menu : Form
             g.DrawArc(arco, cx - r, cy - r, r * 2, r * 2, ang * 180f / (float)Math.PI, 90f);
         // Cycles through 0 to 3 dots, for example ang 2.2 gives (int)3.08 % 4 = 3.
         string puntos = new string('.', (int)(ang * 1.4f) % 4);
-        TextRenderer.DrawText(g, "Abriendo " + cargaTitulo + puntos, new Font("Segoe UI Semibold", 12f), new Rectangle(0, cy + S(34), capa.Width, S(28)), Texto, TextFormatFlags.HorizontalCenter);
-        TextRenderer.DrawText(g, "Esto puede tardar unos segundos", new Font("Segoe UI", 9f), new Rectangle(0, cy + S(60), capa.Width, S(22)), Suave, TextFormatFlags.HorizontalCenter);
+        using (Font f = new Font("Segoe UI Semibold", 12f)) TextRenderer.DrawText(g, "Abriendo " + cargaTitulo + puntos, f, new Rectangle(0, cy + S(34), capa.Width, S(28)), Texto, TextFormatFlags.HorizontalCenter);
+        using (Font f = new Font("Segoe UI", 9f)) TextRenderer.DrawText(g, "Esto puede tardar unos segundos", f, new Rectangle(0, cy + S(60), capa.Width, S(22)), Suave, TextFormatFlags.HorizontalCenter);
     }
 
     [DllImport("user32.dll")] static extern bool ReleaseCapture();
@@ -164,10 +164,10 @@ internal class Menu : Form
             using (Pen p = new Pen(Borde)) g.DrawRectangle(p, 0, 0, t.Width - 1, t.Height - 1);
             Rectangle circulo = new Rectangle(S(18), S(21), S(48), S(48));
             using (SolidBrush sb = new SolidBrush(Color.FromArgb(40, acento))) g.FillEllipse(sb, circulo);
-            TextRenderer.DrawText(g, icono, new Font("Segoe UI Symbol", 17f), circulo, acento, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-            TextRenderer.DrawText(g, titulo, new Font("Segoe UI Semibold", 12.5f), new Point(S(82), S(20)), Texto);
-            TextRenderer.DrawText(g, detalle, new Font("Segoe UI", 9.5f), new Point(S(83), S(50)), Suave);
-            TextRenderer.DrawText(g, "›", new Font("Segoe UI", 20f), new Rectangle(t.Width - S(50), 0, S(36), t.Height), Suave, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            using (Font f = new Font("Segoe UI Symbol", 17f)) TextRenderer.DrawText(g, icono, f, circulo, acento, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            using (Font f = new Font("Segoe UI Semibold", 12.5f)) TextRenderer.DrawText(g, titulo, f, new Point(S(82), S(20)), Texto);
+            using (Font f = new Font("Segoe UI", 9.5f)) TextRenderer.DrawText(g, detalle, f, new Point(S(83), S(50)), Suave);
+            using (Font f = new Font("Segoe UI", 20f)) TextRenderer.DrawText(g, "›", f, new Rectangle(t.Width - S(50), 0, S(36), t.Height), Suave, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         };
         t.MouseEnter += (a, b) => { t.BackColor = TarjetaHover; };
         // Resets the hover color only if the cursor is really outside the card.
